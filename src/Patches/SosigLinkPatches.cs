@@ -14,7 +14,7 @@ namespace HumanoidSoldier.Patches
             // Bullet hits are left out here, so only non-bullet damage makes the body react.
             if (d.Class == Damage.DamageClass.Projectile) return;
 
-            SoldierBody.React(__instance, d);
+            SoldierBody.React(__instance, d, null, false);
         }
     }
 }

@@ -225,8 +225,8 @@ namespace HumanoidSoldier.Soldier
             }
 
             var reaction = HitReactions.Classify(strength, SoldierSettings.StaggerAt.Value);
-            // A Shake ends here with no flinch.
-            if (reaction == HitReactions.Reaction.Shake) return;
+            // A None ends here with no flinch.
+            if (reaction == HitReactions.Reaction.None) return;
 
             piece.Flinch(d.point, direction,
                 HitReactions.Flinch(strength, armored, SoldierSettings.ArmorFlinch.Value),

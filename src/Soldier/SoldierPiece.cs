@@ -140,7 +140,7 @@ namespace HumanoidSoldier.Soldier
             List<CapsuleCollider> trunk = new List<CapsuleCollider>();
             foreach (string name in names)
                 foreach (SoldierHitbox hitbox in _bones[name].GetComponentsInChildren<SoldierHitbox>(true))
-                    if (hitbox.Layer == GearRules.Region.Body && hitbox.transform.parent == _bones[name])
+                    if (hitbox.Layer == SoldierHitbox.Kind.Flesh && hitbox.transform.parent == _bones[name])
                         trunk.Add((CapsuleCollider)hitbox.Collider);
             return trunk.ToArray();
         }

@@ -391,7 +391,7 @@ namespace HumanoidSoldier.Soldier
         {
             foreach (SoldierHitbox box in soldier.GetComponentsInChildren<SoldierHitbox>(true))
             {
-                if (box.Layer != SoldierHitbox.Kind.Body)
+                if (box.Layer != SoldierHitbox.Kind.Flesh)
                 {
                     continue;
                 }
