@@ -122,7 +122,7 @@ namespace HumanoidSoldier.Soldier
         {
             // Copied because each body's OnDestroy removes it from Bodies.
             foreach (var body in new List<SoldierBody>(Bodies.Values))
-                Destroy(body.gameObject);
+                DestroyImmediate(body.gameObject);
         }
 
         public static Material[] Fill(Material material, int count)

@@ -188,7 +188,7 @@ namespace FistVR
 
             Transform torso = links[1].transform;
             var hands = new List<SosigHand>();
-            foreach (bool right in new[] { false, true })
+            foreach (bool right in new[] { true, false })
             {
                 float side = right ? 1f : -1f;
                 var hand = new SosigHand { IsRightHand = right };

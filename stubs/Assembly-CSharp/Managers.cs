@@ -144,6 +144,8 @@ namespace FistVR
         public static void Boot()
         {
             Content.Made.Clear();
+            // The project's layer collision matrix: the spare layer collides with nothing by default.
+            Physics.IgnoreLayerCollision(LayerMask.NameToLayer("ReservedForLater"), LayerMask.NameToLayer("Default"), true);
             var managers = new GameObject("_GameManager");
             Object.DontDestroyOnLoad(managers);
             managers.AddComponent<GM>();

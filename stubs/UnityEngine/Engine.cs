@@ -50,12 +50,13 @@ namespace UnityEngine
                 if (coroutine.Owner.isActiveAndEnabled) coroutine.Advance();
             Coroutines.RemoveAll(c => c.Done);
             Call("LateUpdate");
-            foreach (KeyValuePair<Object, float> doomed in Doomed.ToArray())
-                if (doomed.Value <= Time.time)
-                {
-                    Doomed.Remove(doomed);
-                    if (Object.Alive(doomed.Key)) DestroyNow(doomed.Key);
-                }
+            // What an OnDestroy destroys goes in the same frame.
+            for (int i = Doomed.FindIndex(d => d.Value <= Time.time); i >= 0; i = Doomed.FindIndex(d => d.Value <= Time.time))
+            {
+                Object doomed = Doomed[i].Key;
+                Doomed.RemoveAt(i);
+                if (Object.Alive(doomed)) DestroyNow(doomed);
+            }
             Objects.RemoveAll(go => go.m_Destroyed);
         }
 
