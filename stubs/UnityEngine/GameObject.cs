@@ -38,7 +38,6 @@ namespace UnityEngine
         public Transform transform { get { return (Transform)m_Components[0]; } }
         public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeSelf { get { return m_ActiveSelf; } }
 
         public bool activeInHierarchy
@@ -153,7 +152,6 @@ namespace UnityEngine
 
         public GameObject gameObject { get { return m_GameObject; } }
         public Transform transform { get { return m_GameObject.transform; } }
-        public string tag { get { return m_GameObject.tag; } set { m_GameObject.tag = value; } }
 
         public override string name { get { return m_GameObject.name; } set { m_GameObject.name = value; } }
 
@@ -190,17 +188,6 @@ namespace UnityEngine
             Engine.Coroutines.Add(coroutine);
             coroutine.Advance();
             return coroutine;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.Done = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in Engine.Coroutines)
-                if (c.Owner == this) c.Done = true;
         }
     }
 

@@ -71,11 +71,6 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            return Array.ConvertAll(FindObjectsOfType(typeof(T)), o => (T)o);
-        }
-
         public static T Instantiate<T>(T original) where T : Object
         {
             return Cloner.Clone(original, null, false, Vector3.zero, Quaternion.identity);
@@ -131,13 +126,6 @@ namespace UnityEngine
         public MissingReferenceException(string message) : base(message) { }
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) { Console.WriteLine(message); }
-
-        public static void LogError(object message) { Console.Error.WriteLine(message); }
-    }
-
     public static class Time
     {
         public static float time { get; internal set; }
@@ -186,7 +174,6 @@ namespace UnityEngine
         {
             var go = new GameObject(source.name);
             go.layer = source.layer;
-            go.tag = source.tag;
             go.m_ActiveSelf = source.m_ActiveSelf;
             go.m_Asleep = true;
             map[source] = go;

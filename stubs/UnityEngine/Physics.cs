@@ -218,7 +218,6 @@ namespace UnityEngine
         public bool useGravity = true;
         public Vector3 velocity;
         public Vector3 angularVelocity;
-        public float drag;
         public float angularDrag = 0.05f;
         public int solverIterations = 6;
         public RigidbodyInterpolation interpolation;
@@ -262,8 +261,9 @@ namespace UnityEngine
             {
                 if (!c.enabled || c.isTrigger || c.attachedRigidbody != this) continue;
                 Bounds b = c.bounds;
-                if (any) all.Encapsulate(b);
-                else all = b;
+                if (!any) all = b;
+                all.Encapsulate(b.min);
+                all.Encapsulate(b.max);
                 any = true;
             }
             Vector3 e = all.extents;
@@ -389,21 +389,9 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~4;
-
         // Bit j of IgnoredLayers[i]: layers i and j do not collide.
         private static readonly uint[] IgnoredLayers = new uint[32];
         internal static readonly HashSet<(Collider, Collider)> IgnoredPairs = new HashSet<(Collider, Collider)>();
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
-        {
-            return Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
-        {
-            return Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
                                    QueryTriggerInteraction queryTriggerInteraction)
@@ -507,7 +495,7 @@ namespace UnityEngine
         {
             if (layer1 < 0 || layer1 > 31 || layer2 < 0 || layer2 > 31)
             {
-                Debug.LogError("IgnoreLayerCollision: layer numbers must be between 0 and 31");
+                Console.Error.WriteLine("IgnoreLayerCollision: layer numbers must be between 0 and 31");
                 return;
             }
             if (ignore)

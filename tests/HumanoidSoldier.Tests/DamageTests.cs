@@ -26,7 +26,7 @@ namespace HumanoidSoldier.Tests
 
         private static GameObject[] Spawned(string effect)
         {
-            return Object.FindObjectsOfType<ParticleSystem>().Select(p => p.gameObject).Where(g => g.name == effect + "(Clone)").ToArray();
+            return Game.All<ParticleSystem>().Select(p => p.gameObject).Where(g => g.name == effect + "(Clone)").ToArray();
         }
 
         [Fact]

@@ -75,7 +75,7 @@ namespace HumanoidSoldier.Tests
             Sosig heavy = Game.Spawn(SosigEnemyID.M_Swat_Heavy, Ahead);
             SoldierPiece piece = Game.Piece(heavy);
             SoldierHitbox[] boxes = piece.GetComponentsInChildren<SoldierHitbox>(true);
-            Assert.Empty(Object.FindObjectsOfType<MeshRenderer>().Where(r => r.name == Overlays.ShapeName));
+            Assert.Empty(Game.All<MeshRenderer>().Where(r => r.name == Overlays.ShapeName));
 
             Game.Save("Dev", "ShowBodyHitboxes", "true", () => piece.GetComponentsInChildren<MeshRenderer>().Any(r => r.name == Overlays.ShapeName));
             Assert.Contains(string.Format("Overlay: {0} flesh, {1} shell, and {2} plate hitboxes",

@@ -67,9 +67,14 @@ namespace HumanoidSoldier.Tests
             Assert.True(Vector3.Distance(expected, actual) <= tolerance, "expected " + expected.ToString("F4") + ", got " + actual.ToString("F4"));
         }
 
+        public static T[] All<T>() where T : Object
+        {
+            return Object.FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
+        }
+
         public static SoldierPiece[] Pieces()
         {
-            return Object.FindObjectsOfType<SoldierPiece>();
+            return All<SoldierPiece>();
         }
 
         public static SoldierPiece Piece(Sosig sosig)

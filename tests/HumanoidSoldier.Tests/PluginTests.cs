@@ -90,7 +90,7 @@ namespace HumanoidSoldier.Tests
             Game.Step();
 
             Assert.Empty(Game.Pieces());
-            Assert.Empty(Object.FindObjectsOfType<SoldierBody>());
+            Assert.Empty(Game.All<SoldierBody>());
             Assert.All(sosig.Renderers, r => Assert.True(r.enabled));
             Assert.True(vest.enabled);
             Assert.Same(prefab.DamageFX_SmallMustardBurst, sosig.DamageFX_SmallMustardBurst);

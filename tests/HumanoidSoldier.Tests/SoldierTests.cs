@@ -35,8 +35,11 @@ namespace HumanoidSoldier.Tests
             Assert.Contains(shown, s => ((JArray)SoldierAssets.Data["gear"]["Torso"]["Soft"]).Any(roll => roll["modules"].Values<string>().Contains(s)));
             Assert.True(shown.Length < piece.GetComponentsInChildren<SkinnedMeshRenderer>(true).Length);
             Assert.All(scout.Renderers, r => Assert.False(r.enabled));
-            Assert.All(scout.Links[1].m_wearables[0].GetComponentsInChildren<Renderer>(), r => Assert.False(r.enabled));
             Assert.All(dummy.Renderers, r => Assert.True(r.enabled));
+            // The game showing the soldier's gear again finds it hidden once more.
+            SosigWearable vest = scout.Links[1].m_wearables[0];
+            vest.Show();
+            Assert.All(vest.GetComponentsInChildren<Renderer>(), r => Assert.False(r.enabled));
 
             // A ray through the Sosig's torso collider passes it by and strikes the soldier.
             Vector3 torso = scout.Links[1].transform.position;
