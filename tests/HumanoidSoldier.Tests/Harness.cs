@@ -33,6 +33,7 @@ namespace HumanoidSoldier.Tests
         {
             Engine.Reset();
             Engine.Errors.Clear();
+            if (Folder != null) Directory.Delete(Folder, true);
             foreach (Type type in new[] { typeof(HierarchyDumper), typeof(EffectsDumper) })
                 ((HashSet<string>)type.GetField("DumpedPrefabs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
             Folder = Path.Combine(Path.GetTempPath(), "hs-" + Guid.NewGuid().ToString("N"));
