@@ -178,10 +178,13 @@ namespace HumanoidSoldier.Tests
             Assert.False(piece.IsLimp);
             Assert.True(chest.isKinematic);
 
+            // A killing blow: the body goes limp on the next frame and takes the blow's push.
+            scout.Links[1].Damage(new Damage { Class = Damage.DamageClass.Melee, Dam_Blunt = 100f, Dam_TotalKinetic = 1000f, point = chest.position, strikeDir = Vector3.right });
             scout.KillSosig();
             Game.Step();
             Assert.True(piece.IsLimp);
             Assert.False(chest.isKinematic);
+            Assert.True(Vector3.Dot(chest.velocity, Vector3.right) > 0f);
             Assert.Contains(piece.GetComponentsInChildren<CapsuleCollider>(), c => c.name == "Body" && c.enabled);
             var joint = chest.GetComponent<ConfigurableJoint>();
             Assert.True(joint.slerpDrive.positionSpring > SoldierSettings.RagdollDeadTone.Value * chest.mass);
