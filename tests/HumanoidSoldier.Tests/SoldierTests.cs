@@ -184,7 +184,7 @@ namespace HumanoidSoldier.Tests
             Game.Step();
             Assert.True(piece.IsLimp);
             Assert.False(chest.isKinematic);
-            Assert.True(Vector3.Dot(chest.velocity, Vector3.right) > 0f);
+            Assert.Contains(piece.GetComponentsInChildren<Rigidbody>(), body => Vector3.Dot(body.velocity, Vector3.right) > 10f);
             Assert.Contains(piece.GetComponentsInChildren<CapsuleCollider>(), c => c.name == "Body" && c.enabled);
             var joint = chest.GetComponent<ConfigurableJoint>();
             Assert.True(joint.slerpDrive.positionSpring > SoldierSettings.RagdollDeadTone.Value * chest.mass);
