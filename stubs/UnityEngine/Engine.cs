@@ -76,9 +76,12 @@ namespace UnityEngine
             }
         }
 
-        // Destroys every object, scene and assets alike, and clears the quit request: a fresh start.
+        // Destroys every object, scene and assets alike, clears the quit request and restarts the clock: a fresh start.
         public static void Reset()
         {
+            Time.time = 0f;
+            Time.frameCount = 0;
+            _fixedTime = 0f;
             foreach (GameObject go in Objects.ToArray())
                 if (Object.Alive(go) && go.transform.parent == null) DestroyNow(go);
             Objects.Clear();

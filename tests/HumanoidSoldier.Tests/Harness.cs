@@ -33,6 +33,7 @@ namespace HumanoidSoldier.Tests
         {
             Engine.Reset();
             Engine.Errors.Clear();
+            UnityEngine.Random.InitState(1);
             if (Folder != null) Directory.Delete(Folder, true);
             foreach (Type type in new[] { typeof(HierarchyDumper), typeof(EffectsDumper) })
                 ((HashSet<string>)type.GetField("DumpedPrefabs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();

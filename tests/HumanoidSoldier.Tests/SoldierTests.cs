@@ -196,7 +196,7 @@ namespace HumanoidSoldier.Tests
             scout.Links[2].Damage(new Damage { Class = Damage.DamageClass.Melee, Dam_Blunt = 500f, Dam_TotalKinetic = 2000f, point = pelvis.position, strikeDir = Vector3.forward });
             Assert.True(Vector3.Dot(pelvis.GetComponent<Rigidbody>().velocity, Vector3.forward) > 0f);
             pelvis.position += Vector3.up;
-            Game.Step();
+            Game.Step(2);
             Assert.True(scout.Links[2].R.velocity.y > 0f);
         }
 
