@@ -319,6 +319,7 @@ namespace FistVR
                 GameObject round = GameObject.CreateAsset("Round_" + type);
                 var r = round.AddComponent<FVRFireArmRound>();
                 r.RoundType = type;
+                r.RoundClass = FireArmRoundClass.FMJ;
                 r.BallisticProjectilePrefab = bullet;
                 return Item("Round_" + type, round);
             });

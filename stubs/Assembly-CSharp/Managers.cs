@@ -99,11 +99,16 @@ namespace FistVR
             foreach (FVRObject round in Content.Rounds()) _rounds[round.Asset.GetComponent<FVRFireArmRound>().RoundType] = round;
         }
 
-        public static FireArmRoundClass GetDefaultRoundClass(FireArmRoundType type) { return FireArmRoundClass.FMJ; }
+        // Each type's one round carries its class.
+        public static FireArmRoundClass GetDefaultRoundClass(FireArmRoundType type)
+        {
+            return Instance._rounds[type].Asset.GetComponent<FVRFireArmRound>().RoundClass;
+        }
 
         public static FVRObject GetRoundSelfPrefab(FireArmRoundType type, FireArmRoundClass roundClass)
         {
-            return Instance._rounds.TryGetValue(type, out FVRObject round) ? round : null;
+            return Instance._rounds.TryGetValue(type, out FVRObject round)
+                && round.Asset.GetComponent<FVRFireArmRound>().RoundClass == roundClass ? round : null;
         }
     }
 
@@ -163,6 +168,7 @@ namespace FistVR
     public class FVRFireArmRound : MonoBehaviour
     {
         public FireArmRoundType RoundType;
+        public FireArmRoundClass RoundClass;
         public GameObject BallisticProjectilePrefab;
     }
 
@@ -175,13 +181,11 @@ namespace FistVR
         public Vector3 m_velocity;
         public Vector3 m_origin;
         public bool m_isMoving;
-        public FVRFireArm m_firearm;
 
         public void Fire(float muzzleVelocity, Vector3 direction, FVRFireArm firearm, bool startMoving)
         {
             m_velocity = direction.normalized * muzzleVelocity;
             m_origin = transform.position;
-            m_firearm = firearm;
             m_isMoving = startMoving;
         }
 

@@ -27,7 +27,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -46,7 +45,7 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
             Logger = new ManualLogSource(metadata.Name);
         }
@@ -196,14 +195,14 @@ namespace BepInEx.Logging
     // Prints each line as BepInEx's console does: "[Info   :Source] message".
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        private readonly string _source;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) { _source = sourceName; }
 
         public void LogInfo(object data) { Log("Info", data); }
         public void LogWarning(object data) { Log("Warning", data); }
         public void LogError(object data) { Log("Error", data); }
 
-        private void Log(string level, object data) { Console.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data); }
+        private void Log(string level, object data) { Console.WriteLine("[" + level.PadRight(7) + ":" + _source + "] " + data); }
     }
 }

@@ -116,11 +116,6 @@ namespace UnityEngine
         public string text { get; private set; }
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute
-    {
-    }
-
     public class MissingReferenceException : Exception
     {
         public MissingReferenceException(string message) : base(message) { }

@@ -24,6 +24,15 @@ namespace HumanoidSoldier.Tests
             Game.Step(5);
         }
 
+        // A scout standing still a few frames; its chest bone.
+        private static Transform Standing(out Sosig scout)
+        {
+            Game.Start();
+            scout = Game.Spawn(SosigEnemyID.M_Swat_Scout, Ahead);
+            Game.Step(10);
+            return Game.Piece(scout).Bone("spine_03");
+        }
+
         private static GameObject[] Spawned(string effect)
         {
             return Game.All<ParticleSystem>().Select(p => p.gameObject).Where(g => g.name == effect + "(Clone)").ToArray();
@@ -64,11 +73,8 @@ namespace HumanoidSoldier.Tests
         [Fact]
         public void Bullets_AHardHitStaggersWithLoosenedJointsUntilTheStaggerEnds()
         {
-            Game.Start();
-            Sosig scout = Game.Spawn(SosigEnemyID.M_Swat_Scout, Ahead);
-            Game.Step(10);
+            Transform chest = Standing(out Sosig scout);
             SosigLink torso = scout.Links[1];
-            Transform chest = Game.Piece(scout).Bone("spine_03");
             Quaternion steady = chest.rotation;
 
             Fire(scout, BodyHitboxes.Map(torso.transform, torso.BodyPart, Vector3.zero), FireArmRoundType.a762);
@@ -102,11 +108,8 @@ namespace HumanoidSoldier.Tests
         [Fact]
         public void OtherDamage_OnALinkMakesTheBodyFlinchButBulletsOnTheLinkDoNot()
         {
-            Game.Start();
-            Sosig scout = Game.Spawn(SosigEnemyID.M_Swat_Scout, Ahead);
-            Game.Step(10);
+            Transform chest = Standing(out Sosig scout);
             SosigLink torso = scout.Links[1];
-            Transform chest = Game.Piece(scout).Bone("spine_03");
             Quaternion steady = chest.rotation;
             var blow = new Damage
             {
