@@ -23,7 +23,7 @@ namespace HumanoidSoldier.Soldier
         public static bool Loaded => Prefab != null;
 
         // Loads the bundle from beside the plugin assembly, or from BepInEx's scripts folder; logs and
-        // leaves the soldier unloaded when the file is missing.
+        // leaves the soldier unloaded when the file or its data is missing.
         public static void Load()
         {
             var assembly = Plugin.Instance.Info.Location;
@@ -42,10 +42,14 @@ namespace HumanoidSoldier.Soldier
                 Plugin.Log.LogError($"Soldier bundle at {path} could not be loaded; Sosigs stay vanilla");
                 return;
             }
+            var data = Bundle.LoadAsset<TextAsset>(DataPath);
+            if (data == null)
+            {
+                Plugin.Log.LogError($"Soldier data not found in the bundle at {path}; Sosigs stay vanilla");
+                return;
+            }
+            Data = JObject.Parse(data.text);
             Prefab = Bundle.LoadAsset<GameObject>(PrefabPath);
-            // Throws if the prefab loaded but the data asset is absent, leaving `Loaded` true with
-            // `Data` null.
-            Data = JObject.Parse(Bundle.LoadAsset<TextAsset>(DataPath).text);
         }
 
         /// <summary>

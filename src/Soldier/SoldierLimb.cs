@@ -29,6 +29,7 @@ namespace HumanoidSoldier.Soldier
         private readonly float _lowerLength;
         private readonly Transform[] _posed;
         private readonly Quaternion[] _restRotations;
+        private readonly Vector3 _restLowerPosition;
         private readonly Vector3 _bendNormal;
         private readonly Pendulum _upperSwing;
         private readonly Pendulum _lowerSwing;
@@ -105,6 +106,7 @@ namespace HumanoidSoldier.Soldier
             }
             // The first frame's blend starts from the rest pose rather than from zeroed rotations.
             _shown = (Quaternion[])_restRotations.Clone();
+            _restLowerPosition = lower.localPosition;
             _blendFrom = new Quaternion[_posed.Length];
         }
 
@@ -140,14 +142,15 @@ namespace HumanoidSoldier.Soldier
             SoldierHitbox.Wrap(bone, bone.position, tip, radius, sosig, part, worn, true);
         }
 
-        // Puts every bone back in its rest rotation and marks the limb as not
-        // placed.
+        // Puts every bone back in its rest rotation, the lower bone back on the
+        // upper one, and marks the limb as not placed.
         public virtual void Rest()
         {
             for (int i = 0; i < _posed.Length; i++)
             {
                 _posed[i].localRotation = _restRotations[i];
             }
+            Lower.localPosition = _restLowerPosition;
             _item = null;
             _mode = Resting;
         }

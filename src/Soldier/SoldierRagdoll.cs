@@ -310,9 +310,9 @@ namespace HumanoidSoldier.Soldier
             j.projectionDistance = 0.02f;
             j.projectionAngle = 5f;
             j.rotationDriveMode = RotationDriveMode.Slerp;
-            // Tests which way a small rotation about axis swings up: if it moves toward the bend
-            // direction, the low X limit is the extend side, otherwise the fold side; the high
-            // limit takes the other value.
+            // Tests which way a small rotation about axis swings up: a joint's X angle runs against
+            // that rotation (JointSign), so if it moves toward the bend direction, the low X limit
+            // is the fold side, otherwise the extend side; the high limit takes the other value.
             float twist = !(Vector3.Angle(Quaternion.AngleAxis(10f, axis) * up, toward)
                         < Vector3.Angle(up, toward)) ? -body.Extend : -body.Fold;
             j.lowAngularXLimit = new SoftJointLimit { limit = twist };

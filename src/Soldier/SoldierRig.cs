@@ -174,6 +174,17 @@ namespace HumanoidSoldier.Soldier
         {
             // Only the acceleration across the torso's up axis leans it.
             var up = torso.up;
+            // A gap of more than one frame since the last free pose means the rig came back from
+            // another mode, so the motion history clears rather than measuring across the gap. The
+            // initial -2 makes the first call count as such a gap.
+            var gap = Time.frameCount - _freeFrame > 1;
+            if (gap)
+            {
+                _lastPelvis = Pelvis.position;
+                _acceleration = Vector3.zero;
+                _pelvisVelocity = Vector3.zero;
+            }
+
             // A zero step would divide by zero; the velocity and acceleration then keep last
             // frame's values.
             if (deltaTime > 0f)
@@ -210,16 +221,11 @@ namespace HumanoidSoldier.Soldier
 
             var chestTarget = lean * ChestTarget(torso);
             var headTarget = gazeRotation * _headRotation * Quaternion.Euler(SoldierSettings.HeadRotation.Value);
-            // A gap of more than one frame since the last free pose means the rig came back from
-            // another mode, so the shown rotations snap to target and the motion history clears
-            // rather than easing across the gap. The initial -2 makes the first call count as such
-            // a gap.
-            if (Time.frameCount - _freeFrame > 1)
+            // After a gap the shown rotations snap to target rather than easing across it.
+            if (gap)
             {
                 _shownChest = chestTarget;
                 _shownHead = headTarget;
-                _acceleration = Vector3.zero;
-                _pelvisVelocity = Vector3.zero;
             }
 
             _freeFrame = Time.frameCount;

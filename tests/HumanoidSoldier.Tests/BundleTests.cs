@@ -110,6 +110,32 @@ namespace HumanoidSoldier.Tests
             for (int i = 0; i < 2; i++) legs[i].Ground(soldier.rotation, legs[1 - i], Game.Frame);
             foreach (string foot in new[] { "foot_l", "foot_r" })
                 Assert.Equal(0.2f + 0.08f, SoldierRig.Find(soldier, foot).position.y, 3);
+
+            // Carried, the knee hangs from the lower link; at rest again the shin is back on the thigh.
+            Transform thigh = SoldierRig.Find(soldier, "thigh_l"), calf = SoldierRig.Find(soldier, "calf_l");
+            float length = Vector3.Distance(thigh.position, calf.position);
+            legs[0].Carry(new GameObject("Lower") { transform = { position = new Vector3(1f, 0.3f, 0f) } }.transform);
+            Assert.NotEqual(length, Vector3.Distance(thigh.position, calf.position), 3);
+            legs[0].Rest();
+            Assert.Equal(length, Vector3.Distance(thigh.position, calf.position), 3);
+        }
+
+        [Fact]
+        public void Rig_LeansTheChestOnlyForMotionSinceItsLastFreePose()
+        {
+            Game.Start();
+            Transform soldier = Soldier();
+            soldier.position = new Vector3(3f, 0f, 5f);
+            Transform chest = SoldierRig.Find(soldier, "spine_03");
+            Quaternion rest = chest.rotation;
+            var rig = new SoldierRig(soldier);
+            Transform torso = new GameObject("Torso").transform, upper = new GameObject("Upper").transform;
+            torso.position = soldier.position + Vector3.up * 1.1f;
+            upper.position = soldier.position + Vector3.up * 0.7f;
+
+            // The first free pose has no motion to lean on, wherever the pelvis stands.
+            rig.Pose(null, torso, upper, upper.rotation, null, Game.Frame);
+            Assert.Equal(0f, Quaternion.Angle(rest, chest.rotation), 1);
         }
     }
 }

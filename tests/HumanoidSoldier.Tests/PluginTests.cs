@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
@@ -53,6 +54,26 @@ namespace HumanoidSoldier.Tests
             }
             finally
             {
+                File.Move(bundle + ".away", bundle);
+            }
+
+            // A bundle without its data is logged and leaves the soldier unloaded too.
+            File.Move(bundle, bundle + ".away");
+            try
+            {
+                using (ZipArchive from = ZipFile.OpenRead(bundle + ".away"))
+                using (ZipArchive to = ZipFile.Open(bundle, ZipArchiveMode.Create))
+                    foreach (ZipArchiveEntry entry in from.Entries.Where(e => !e.FullName.EndsWith("soldier.json")))
+                        using (Stream source = entry.Open(), target = to.CreateEntry(entry.FullName).Open())
+                            source.CopyTo(target);
+                Game.Start();
+                Assert.Contains("[Error  :Humanoid Soldier] Soldier data not found in the bundle at " + bundle, Game.Log);
+                Assert.Contains("[Info   :Humanoid Soldier] Humanoid Soldier 1.0.0 loaded", Game.Log);
+                Assert.False(SoldierAssets.Loaded);
+            }
+            finally
+            {
+                File.Delete(bundle);
                 File.Move(bundle + ".away", bundle);
             }
         }
