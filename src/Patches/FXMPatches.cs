@@ -8,14 +8,14 @@ namespace HumanoidSoldier.Patches
     [HarmonyPatch]
     internal static class FXMPatches
     {
-        // only mat 100 is ours - any other falls through to the game's own effect
+        // only BloodImpact is ours - any other falls through to the game's own effect
         [HarmonyPatch(typeof(FXM), nameof(FXM.SpawnImpactEffect))]
         [HarmonyPrefix]
         private static bool SpawnImpactEffectPrefix(Vector3 pos, Vector3 lookDir,
             int mat, ImpactEffectMagnitude mag)
         {
             // Returning true lets the game spawn its own effect for every other material.
-            if (mat != 100) return true;
+            if (mat != (int)SoldierGore.BloodImpact) return true;
 
             GameObject e = SoldierGore.Impact(mag);
             // A null effect for this magnitude means nothing spawns, yet the game's effect is

@@ -62,12 +62,12 @@ namespace HumanoidSoldier.Soldier
         {
             var torso = region == GearRules.Region.Torso;
             // Legs fall back to whichever leg has the stronger shell.
-            var region_link = region == GearRules.Region.Head ? 0 : torso ? 1 : StrongerLeg();
-            var shell = Shell((SosigLink.SosigBodyPart)region_link);
+            var link = region == GearRules.Region.Head ? GearRules.Head : torso ? GearRules.Torso : StrongerLeg();
+            var shell = Shell((SosigLink.SosigBodyPart)link);
             // A head or torso with no shell still reports its strongest light-to-heavy piece
             // rather than nothing.
             return shell.Wearable != null ? shell
-                : Strongest(region_link, ArmorLayers.Tier.Light, ArmorLayers.Tier.Heavy);
+                : Strongest(link, ArmorLayers.Tier.Light, ArmorLayers.Tier.Heavy);
         }
 
         // A worn collider, the link it is measured against, and the armor it stands for.
@@ -115,7 +115,7 @@ namespace HumanoidSoldier.Soldier
                 var material = Material(pair.Value);
                 _pieces[index].Add(new ArmorLayers.Piece(min, max,
                     material != null && material.MatDef != null
-                        ? MaterialTier(material.MatDef.BallisticType, pair.Key, index == 0)
+                        ? MaterialTier(material.MatDef.BallisticType, pair.Key, index == GearRules.Head)
                         : ArmorLayers.Tier.None));
                 _wearables[index].Add(pair.Key);
                 _materials[index].Add(material);
@@ -155,8 +155,8 @@ namespace HumanoidSoldier.Soldier
             Tier = _pieces[link][piece].Tier
         };
 
-        // The leg link with the stronger shell; link 2 on a tie.
-        private int StrongerLeg() => ArmorLayers.Shell(_pieces[2]) < ArmorLayers.Shell(_pieces[3]) ? 3 : 2;
+        // The leg link with the stronger shell; the upper one on a tie.
+        private int StrongerLeg() => ArmorLayers.Shell(_pieces[GearRules.Upper]) < ArmorLayers.Shell(_pieces[GearRules.Lower]) ? GearRules.Lower : GearRules.Upper;
 
         // A collider's bounds in the link's own axes, from its eight corners carried through both
         // transforms.

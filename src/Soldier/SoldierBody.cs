@@ -562,7 +562,7 @@ namespace HumanoidSoldier.Soldier
             // Only enabled renderers are taken, so ones already off stay off when ShowSosig
             // re-enables its list. Hitbox overlay shapes are left out by name.
             return renderers.FindAll(renderer =>
-                renderer != null && renderer.enabled && renderer.name != "OverlayShape");
+                renderer != null && renderer.enabled && renderer.name != Overlays.ShapeName);
         }
     }
 }

@@ -184,9 +184,9 @@ namespace HumanoidSoldier.Soldier
                     body.interpolation = limp ? RigidbodyInterpolation.Interpolate : RigidbodyInterpolation.None;
                     if (limp && sosig != null)
                     {
-                        // New limp bodies inherit the velocity of link 1 so the fall continues the
+                        // New limp bodies inherit the torso link's velocity so the fall continues the
                         // motion; zero if that link is gone.
-                        SosigLink torso = sosig.Links[1];
+                        SosigLink torso = sosig.Links[(int)SosigLink.SosigBodyPart.Torso];
                         body.velocity = torso != null && torso.R != null ? torso.R.velocity : Vector3.zero;
                         body.angularVelocity = Vector3.zero;
                     }
