@@ -350,9 +350,9 @@ namespace HumanoidSoldier.Dev
             }
             // Snaps within 20 m to any navmesh area so spawned Sosigs can walk; without a hit the
             // floor point is used as is.
-            if (NavMesh.SamplePosition(point, out NavMeshHit hit2, 20f, -1))
+            if (NavMesh.SamplePosition(point, out NavMeshHit navMeshHit, 20f, -1))
             {
-                return hit2.position;
+                return navMeshHit.position;
             }
             return point;
         }

@@ -13,13 +13,13 @@ namespace HumanoidSoldier.Soldier
             Core(capsule, out var start, out var end);
             var near = Nearest(start, end, point);
             var away = point - near;
-            var out_ = capsule.radius * capsule.transform.lossyScale.x + margin;
-            if (away.sqrMagnitude >= out_ * out_)
+            var outer = capsule.radius * capsule.transform.lossyScale.x + margin;
+            if (away.sqrMagnitude >= outer * outer)
             {
                 clear = point;
                 return false;
             }
-            clear = near + (away.sqrMagnitude > 1e-6f ? away.normalized : capsule.transform.forward) * out_;
+            clear = near + (away.sqrMagnitude > 1e-6f ? away.normalized : capsule.transform.forward) * outer;
             return true;
         }
 
@@ -27,11 +27,11 @@ namespace HumanoidSoldier.Soldier
         public static bool Crosses(CapsuleCollider capsule, Vector3 from, Vector3 to, float margin)
         {
             Core(capsule, out var start, out var end);
-            var out_ = capsule.radius * capsule.transform.lossyScale.x + margin;
+            var outer = capsule.radius * capsule.transform.lossyScale.x + margin;
             var nearSeg = Nearest(from, to, Nearest(start, end, (from + to) * 0.5f));
             for (var step = 0; step < 4; step++)
                 nearSeg = Nearest(from, to, Nearest(start, end, nearSeg));
-            return (nearSeg - Nearest(start, end, nearSeg)).sqrMagnitude < out_ * out_;
+            return (nearSeg - Nearest(start, end, nearSeg)).sqrMagnitude < outer * outer;
         }
 
         private static void Core(CapsuleCollider capsule, out Vector3 start, out Vector3 end)

@@ -290,10 +290,10 @@ namespace HumanoidSoldier.Soldier
                     // Tries 0, +20, -20, +40, -40, up to ±160 degrees, seventeen candidates in
                     // all.
                     var turned = Quaternion.AngleAxis(sign * step * SwingStep, reach) * hint;
-                    var through = Middle(wrist, turned, out var from, out var length);
+                    var elbow = Middle(wrist, turned, out var from, out var length);
                     // Both the shoulder-to-elbow and elbow-to-wrist segments must be clear for a
                     // candidate to win.
-                    if (!Crosses(Upper.position, through) && !Crosses(through, wrist))
+                    if (!Crosses(Upper.position, elbow) && !Crosses(elbow, wrist))
                     {
                         return turned;
                     }
@@ -315,13 +315,13 @@ namespace HumanoidSoldier.Soldier
         // Curls each finger joint by its shape's angle, scaled by `FingerCurl`.
         private void Curl(Shape shape)
         {
-            var full = SoldierSettings.FingerCurl.Value;
+            var scale = SoldierSettings.FingerCurl.Value;
             for (int n = 0; n < Extra.Length; n++)
             {
-                var shared = n / FingerJoints == 0 ? shape.Thumb : n / FingerJoints == 1 ? shape.Index : shape.Fingers;
+                var angles = n / FingerJoints == 0 ? shape.Thumb : n / FingerJoints == 1 ? shape.Index : shape.Fingers;
                 // Multiplied onto the current local rotation, so calling this twice without a rest
                 // doubles the curl.
-                Extra[n].localRotation *= Quaternion.AngleAxis(shared[n % FingerJoints] * full, _curlAxes[n]);
+                Extra[n].localRotation *= Quaternion.AngleAxis(angles[n % FingerJoints] * scale, _curlAxes[n]);
             }
         }
 

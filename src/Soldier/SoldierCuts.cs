@@ -98,13 +98,13 @@ namespace HumanoidSoldier.Soldier
       for (int r = 0; r < _renderers.Length; r++)
       {
         // A copy is assigned back because Unity applies a bone array only when it is set whole.
-        Transform[] weights = (Transform[])_bones[r].Clone();
-        for (int b = 0; b < weights.Length; b++)
+        Transform[] bones = (Transform[])_bones[r].Clone();
+        for (int b = 0; b < bones.Length; b++)
         {
-          int section = Section(weights[b]);
-          if (section >= 0 && !_shown[section]) weights[b] = Anchor(section);
+          int section = Section(bones[b]);
+          if (section >= 0 && !_shown[section]) bones[b] = Anchor(section);
         }
-        _renderers[r].bones = weights;
+        _renderers[r].bones = bones;
       }
       foreach (SoldierHitbox box in _soldier.GetComponentsInChildren<SoldierHitbox>(true))
       {
@@ -158,13 +158,13 @@ namespace HumanoidSoldier.Soldier
       while (front.Count > 0 && _cuts[section].Count == 0)
       {
         var next = new List<int>();
-        foreach (int is_ in front)
-          foreach (int other in Neighbors(is_))
+        foreach (int current in front)
+          foreach (int other in Neighbors(current))
             if (seen.Add(other))
             {
               // Records the child side of the joint, so a carried child's root or a hidden child's
               // own root is used as the cut position.
-              if (_shown[other]) _cuts[section].Add(Parents[other] == is_ ? other : is_);
+              if (_shown[other]) _cuts[section].Add(Parents[other] == current ? other : current);
               next.Add(other);
             }
         front = next;
@@ -192,11 +192,11 @@ namespace HumanoidSoldier.Soldier
         if (parent < 0 || _shown[s] == _shown[parent]) continue;
         // The rest offset of the child from its parent gives the direction the bone points along
         // the joint.
-        Vector3 out_ = _restPositions[s].normalized;
+        Vector3 outward = _restPositions[s].normalized;
         if (_shown[s])
-          _stumps.Add(Stump(_roots[s], Vector3.zero, Quaternion.Inverse(_restRotations[s]) * -out_, StumpRadii[s]));
+          _stumps.Add(Stump(_roots[s], Vector3.zero, Quaternion.Inverse(_restRotations[s]) * -outward, StumpRadii[s]));
         else
-          _stumps.Add(Stump(_roots[s].parent, _restPositions[s], out_, StumpRadii[s]));
+          _stumps.Add(Stump(_roots[s].parent, _restPositions[s], outward, StumpRadii[s]));
       }
     }
 

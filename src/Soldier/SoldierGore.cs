@@ -53,7 +53,7 @@ namespace HumanoidSoldier.Soldier
       sosig.DamageFX_MustardSpoutLarge = Map(sosig.DamageFX_MustardSpoutLarge, red);
       sosig.DamageFX_Explosion = Map(sosig.DamageFX_Explosion, red);
       // Edits the sosig's lists in place; Restore maps them back through Sources.
-      for (int l = 0; l < sosig.HitDecalPrefabs.Length; l++) sosig.HitDecalPrefabs[l] = Map(sosig.HitDecalPrefabs[l], red);
+      for (int i = 0; i < sosig.HitDecalPrefabs.Length; i++) sosig.HitDecalPrefabs[i] = Map(sosig.HitDecalPrefabs[i], red);
       for (int i = 0; i < sosig.GibPrefabs.Count; i++) sosig.GibPrefabs[i] = Map(sosig.GibPrefabs[i], red);
       foreach (MeshFilter mesh in sosig.Meshes)
       {

@@ -107,7 +107,7 @@ namespace HumanoidSoldier.Soldier
                 skin.rootBone = rootBone;
                 skin.localBounds = BodyBounds;
             }
-            Dictionary<string, GearRules.Region> owns = SoldierLook.Apply(transform, SoldierAssets.Data, armor.Reading, seed);
+            Dictionary<string, GearRules.Region> covered = SoldierLook.Apply(transform, SoldierAssets.Data, armor.Reading, seed);
 
             _renderers = GetComponentsInChildren<Renderer>();
             _materials = new Material[_renderers.Length][];
@@ -122,8 +122,8 @@ namespace HumanoidSoldier.Soldier
             body.useGravity = false;
 
             foreach (SoldierLimb limb in new SoldierLimb[] { _arms[0], _arms[1], _legs[0], _legs[1] })
-                limb.AddHitboxes(sosig, owns, armor);
-            _headHitbox = BodyHitboxes.Add(transform, _bones, sosig, owns, armor);
+                limb.AddHitboxes(sosig, covered, armor);
+            _headHitbox = BodyHitboxes.Add(transform, _bones, sosig, covered, armor);
             _ragdoll = new SoldierRagdoll(transform, _bones);
             // Trunk reads the body hitboxes, so it must run after BodyHitboxes.Add has made them.
             CapsuleCollider[] trunk = Trunk("spine_03", "spine_01", "pelvis");
@@ -337,13 +337,13 @@ namespace HumanoidSoldier.Soldier
         {
             // For the head the top of the core is tried first, with its distance reduced by
             // HeadRadius, so a chain segment must be more than 0.1 units closer to win.
-            Transform best = _rig.Core[_rig.Core.Length - 1];
+            Transform top = _rig.Core[_rig.Core.Length - 1];
             Transform bestBone = null;
             float bestDistance = float.MaxValue;
             if (part == SosigBodyPart.Head)
             {
-                bestBone = best;
-                bestDistance = Vector3.Distance(point, best.position) - HeadRadius;
+                bestBone = top;
+                bestDistance = Vector3.Distance(point, top.position) - HeadRadius;
             }
             foreach (Transform[] chain in _chains)
                 for (int i = 0; i + 1 < chain.Length; i++)
@@ -370,13 +370,13 @@ namespace HumanoidSoldier.Soldier
                 foreach (Renderer r in _renderers) r.enabled = show;
                 _cuts.Show(show);
             }
-            bool detect = DevSettings.ShowBodyHitboxes.Value;
-            if (detect != _hitboxesShown)
+            bool showHitboxes = DevSettings.ShowBodyHitboxes.Value;
+            if (showHitboxes != _hitboxesShown)
             {
-                _hitboxesShown = detect;
+                _hitboxesShown = showHitboxes;
                 // Overlays are built the first time they are needed and then reused.
                 if (_hitboxShapes == null) _hitboxShapes = Overlays.BodyHitboxes(transform);
-                Overlays.Show(_hitboxShapes, detect);
+                Overlays.Show(_hitboxShapes, showHitboxes);
             }
         }
 

@@ -135,12 +135,12 @@ namespace HumanoidSoldier.Soldier
             foreach (Rigidbody body in _bodies.Values)
             {
                 bool held = carries(body.transform);
-                Joint link = body.GetComponent<Joint>();
+                Joint joint = body.GetComponent<Joint>();
                 // A joint survives only if both this body and its connected parent are carried;
                 // otherwise it is removed for good.
-                if (link != null && (!held || !carries(link.connectedBody.transform)))
+                if (joint != null && (!held || !carries(joint.connectedBody.transform)))
                 {
-                    UnityEngine.Object.Destroy(link);
+                    UnityEngine.Object.Destroy(joint);
                 }
                 // A body becomes dropped once and stays kinematic from then on; SetLimp and Follow
                 // skip it.
@@ -277,13 +277,13 @@ namespace HumanoidSoldier.Soldier
 
         private void Join(Transform soldier, Body body)
         {
-            Transform joint = _bones[body.Bone];
+            Transform bone = _bones[body.Bone];
             // The bone's up runs toward its Tip; bodies without a Tip use the soldier's up.
             Vector3 up = body.Tip == null
                 ? soldier.up
-                : (_bones[body.Tip].position - joint.position).normalized;
+                : (_bones[body.Tip].position - bone.position).normalized;
             Vector3 toward = soldier.TransformDirection(body.Toward);
-            Vector3 rest = Vector3.ProjectOnPlane(up, (joint.position - _bones[body.Parent].position).normalized);
+            Vector3 rest = Vector3.ProjectOnPlane(up, (bone.position - _bones[body.Parent].position).normalized);
             // For hinge-like joints (Extend under 5), an already bent rest pose sets the bend
             // direction instead of the preset Toward; a bend under RestBend is treated as
             // straight.
@@ -299,11 +299,11 @@ namespace HumanoidSoldier.Soldier
             }
             axis.Normalize();
 
-            ConfigurableJoint j = joint.gameObject.AddComponent<ConfigurableJoint>();
+            ConfigurableJoint j = bone.gameObject.AddComponent<ConfigurableJoint>();
             j.connectedBody = _bodies[body.Parent];
             j.anchor = Vector3.zero;
-            j.axis = joint.InverseTransformDirection(axis);
-            j.secondaryAxis = joint.InverseTransformDirection(up);
+            j.axis = bone.InverseTransformDirection(axis);
+            j.secondaryAxis = bone.InverseTransformDirection(up);
             j.xMotion = j.yMotion = j.zMotion = ConfigurableJointMotion.Locked;
             j.angularXMotion = j.angularYMotion = j.angularZMotion = ConfigurableJointMotion.Limited;
             j.projectionMode = JointProjectionMode.PositionAndRotation;
@@ -313,10 +313,10 @@ namespace HumanoidSoldier.Soldier
             // Tests which way a small rotation about axis swings up: a joint's X angle runs against
             // that rotation (JointSign), so if it moves toward the bend direction, the low X limit
             // is the fold side, otherwise the extend side; the high limit takes the other value.
-            float twist = !(Vector3.Angle(Quaternion.AngleAxis(10f, axis) * up, toward)
+            float low = !(Vector3.Angle(Quaternion.AngleAxis(10f, axis) * up, toward)
                         < Vector3.Angle(up, toward)) ? -body.Extend : -body.Fold;
-            j.lowAngularXLimit = new SoftJointLimit { limit = twist };
-            j.highAngularXLimit = new SoftJointLimit { limit = twist == -body.Extend ? body.Fold : body.Extend };
+            j.lowAngularXLimit = new SoftJointLimit { limit = low };
+            j.highAngularXLimit = new SoftJointLimit { limit = low == -body.Extend ? body.Fold : body.Extend };
             j.angularYLimit = new SoftJointLimit { limit = body.Twist };
             j.angularZLimit = new SoftJointLimit { limit = body.Side };
             // Joint mass is stored so spring and damper scale with the limb, e.g. tone 100 gives a
@@ -395,11 +395,11 @@ namespace HumanoidSoldier.Soldier
                 {
                     continue;
                 }
-                CapsuleCollider skin = (CapsuleCollider)box.Collider;
+                CapsuleCollider capsule = (CapsuleCollider)box.Collider;
                 Vector3 low = box.transform.position;
                 // The capsule spans from the hitbox origin to twice its center, so its length
                 // matches the hitbox capsule.
-                Solid(box.transform.parent, low, box.transform.TransformPoint(skin.center * 2f), skin.radius);
+                Solid(box.transform.parent, low, box.transform.TransformPoint(capsule.center * 2f), capsule.radius);
             }
             foreach (string[] d in Ends)
             {
@@ -424,9 +424,9 @@ namespace HumanoidSoldier.Soldier
                     }
                 }
             }
-            foreach (Collider others in _colliders)
+            foreach (Collider collider in _colliders)
             {
-                others.enabled = false;
+                collider.enabled = false;
             }
         }
 

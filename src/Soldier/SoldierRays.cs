@@ -62,16 +62,16 @@ namespace HumanoidSoldier.Soldier
             {
                 return true;
             }
-            SoldierHitbox torn = collider.GetComponent<SoldierHitbox>();
-            if (torn == null || torn.Layer == SoldierHitbox.Kind.Plate)
+            SoldierHitbox hitbox = collider.GetComponent<SoldierHitbox>();
+            if (hitbox == null || hitbox.Layer == SoldierHitbox.Kind.Plate)
             {
                 return false;
             }
             int count = Physics.OverlapSphereNonAlloc(origin, Inside, Around, HitboxMask, QueryTriggerInteraction.Collide);
             for (int i = 0; i < count; i++)
             {
-                SoldierHitbox steel = Around[i].GetComponent<SoldierHitbox>();
-                if (steel != null && steel != torn && steel.Layer == torn.Layer && steel.Target == torn.Target)
+                SoldierHitbox other = Around[i].GetComponent<SoldierHitbox>();
+                if (other != null && other != hitbox && other.Layer == hitbox.Layer && other.Target == hitbox.Target)
                 {
                     return true;
                 }
