@@ -208,7 +208,7 @@ namespace HumanoidSoldier.Dev
                 json["enabled"] = renderer.enabled;
                 json["worldBounds"] = DumpWriter.Bounds(renderer.bounds);
                 json["materials"] = new JArray(System.Array.ConvertAll(renderer.sharedMaterials,
-                    m => (object) DumpWriter.Material(m)));
+                    m => DumpWriter.Material(m)));
                 if (skinned != null)
                 {
                     json["mesh"] = skinned.sharedMesh != null ? skinned.sharedMesh.name : null;
